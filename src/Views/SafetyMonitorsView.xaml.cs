@@ -1,0 +1,15 @@
+namespace RICBox.Product.R_RAA2S425x.Views
+{
+    /// <summary>
+    /// Interaction logic for SafetyMonitorsView.xaml
+    /// </summary>
+    public partial class SafetyMonitorsView
+    {
+        /// <summary>
+        /// The paired XAML of this UserControl declares no content of its own.
+        /// </summary>
+        public SafetyMonitorsView()
+        {
+        }
+    }
+}
