@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.DependencyInjection;
-using ElmerexNET.Core.Extensions;
 using ElmerexNET.Core.Plugins;
 using ElmerexNET.UI.WPF.Common.Extensions;
 using RICBox.Product.R_RAA2S425x.ViewModels;

@@ -1,11 +1,8 @@
 using Python.Runtime;
-using RenesasNET.Core.Events;
-using RenesasNET.UI.Core.Enums;
-using RenesasNET.UI.WPF.Common.ViewModels;
+using ElmerexNET.Core.Events;
 using RICBox.Core;
 using RICBox.Core.Events;
 using RICBox.Core.ViewModels;
-using RICBox.Product.R_RAA2S425x.Service;
 using Stylet;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
-using RenesasNET.Core.Events;
-using RenesasNET.Sgsoftware.Device;
+using ElmerexNET.Core.Events;
 using RICBox.Core.ViewModels;
 using Stylet;
 using System;
@@ -49,11 +48,11 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 using (new LoadingViewModel("Reading OutMem...", _windowManager))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memories.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memory.OutMem));
                     // Thread.Sleep blocks the calling thread for 80 ms between the read and the
                     // overwrite. It does not yield like an await would.
                     System.Threading.Thread.Sleep(80);
-                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memories.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memory.OutMem));
                 }
                 // Failure-status rows read their bits from the refreshed memory, so the list is
                 // re-announced.
@@ -131,12 +130,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         {
             using (new LoadingViewModel("Calculating AFE gain check...", _windowManager))
             {
-                await Raa2s425xViewModel.Raa2s425xProduct.Calibrate(nameof(Calibrations.AFEGainCheck));
+                await Raa2s425xViewModel.Raa2s425xProduct.Calibrate(nameof(CalibrationType.AFEGainCheck));
             }
             Raa2s425xViewModel.SendStatusBarMessage("Calculation successful");
         }
 
-        public bool Is4253 => Raa2s425xViewModel.PartNumber == (int)Raa2s425xPartNumbers.SG4253;
+        public bool Is4253 => Raa2s425xViewModel.PartNumber == (int)Part.RAA2S4253;
 
         /// <summary>
         /// Parameter 0 disables every check and remembers the current settings; 1 restores them. A
@@ -243,7 +242,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                     // The format X4 turns 0x1F into "001F", so the prefix is
                     // "OutMem.OutMem.Rx001F.". Only set, active, single-bit fields of that
                     // register count.
-                    if (field.CanonicalName.StartsWith($"{nameof(Memories.OutMem)}.{nameof(Memories.OutMem)}.Rx{OUTMEMFAILURESTATUS:X4}.", StringComparison.InvariantCulture))
+                    if (field.CanonicalName.StartsWith($"{nameof(Memory.OutMem)}.{nameof(Memory.OutMem)}.Rx{OUTMEMFAILURESTATUS:X4}.", StringComparison.InvariantCulture))
                     {
                         // Unmapped names get number FAILURESTATUSES (16). That number is outside
                         // 0..15, so the Remove below does nothing and the entry is kept in
@@ -295,7 +294,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx0008.CondRsltBrsc"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.BrscMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMin"],false,default),
             };
             // These extra monitors exist only on the SG4253, matching Is4253.
-            if (Raa2s425xViewModel.PartNumber == (int)Raa2s425xPartNumbers.SG4253)
+            if (Raa2s425xViewModel.PartNumber == (int)Part.RAA2S4253)
             {
                 FieldsList.Add(new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx000A.CondRsltCmv"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.CmvMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMin"],false,default));
                 FieldsList.Add(new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx000B.CondRsltVddaAzc"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.VddaMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0037.VddaLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0037.VddaLimMin"],false,default));

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Python.Runtime;
-using RenesasNET.Core.Events;
-using RenesasNET.UI.Core;
+using ElmerexNET.Core.Events;
 using RICBox.Core.Events;
 using Stylet;
 

@@ -1,11 +1,9 @@
 using Microsoft.Win32;
 using RICBox.Core;
-using RICBox.Core.Common;
 using RICBox.Core.ViewModels;
 using Stylet;
 using System.Collections.Generic;
 using System.ComponentModel;
-using static RICBox.Core.Common.WinAPI.User32;
 
 namespace RICBox.Product.R_RAA2S425x.ViewModels
 {

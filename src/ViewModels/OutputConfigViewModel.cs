@@ -6,10 +6,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using RenesasNET.Core.Events;
+using ElmerexNET.Core.Events;
 using RICBox.Core.Events;
-using RICBox.Core.IO;
-using RICBox.UI.WPF.Core.Extensions;
 using Stylet;
 
 namespace RICBox.Product.R_RAA2S425x.ViewModels
@@ -58,7 +56,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         /// <summary>
         /// Construct the ViewModel.
         /// </summary>
-        /// <param name="eventAggregator">Event aggregator from RenesasNET.</param>
+        /// <param name="eventAggregator">Event aggregator from ElmerexNET.</param>
         /// <param name="raa2s425x">Base view model for RA2A2S425x.</param>
         /// <param name="windowManager">Window manager.</param>
         public OutputConfigViewModel(IEventAgg eventAggregator, IRaa2s425xViewModel raa2s425x, IWindowManager windowManager)

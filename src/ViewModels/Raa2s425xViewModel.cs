@@ -1,7 +1,6 @@
 using RICBox.Core;
 using RICBox.Core.ViewModels;
 using ElmerexNET.Core;
-using ElmerexNET.Core.Dialog;
 using Stylet;
 using System;
 using System.Threading.Tasks;

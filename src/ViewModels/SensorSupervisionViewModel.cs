@@ -47,11 +47,11 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                         var temperatureValueName = $"brsc_temperature_{parameter}";
                         if ($"{parameter}" == "t1")
                         {
-                            await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_with_gain_{parameter}", temperatureValue: temperatureValueName);
+                            await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_with_gain_{parameter}", temperatureRecipientName: temperatureValueName);
                         }
                         else
                         {
-                            await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_init_{parameter}", vrefval: "2.95", temperatureValue: temperatureValueName);
+                            await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_init_{parameter}", pgaGain: "2.95", temperatureRecipientName: temperatureValueName);
                             await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_with_gain_{parameter}");
                         }
                     }
@@ -59,7 +59,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                     {
                         // Every other type does init with a 2.95 reference and then gain, without
                         // a temperature value.
-                        await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_init_{parameter}", vrefval: "2.95");
+                        await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_init_{parameter}", pgaGain: "2.95");
                         await Raa2s425xViewModel.Raa2s425xProduct.StartMeasBrsc($"brsc_with_gain_{parameter}");
                     }
                 }

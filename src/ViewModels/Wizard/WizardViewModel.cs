@@ -1,5 +1,4 @@
 using ElmerexNET.Core.Events;
-using RICBox.Product.R_RAA2S425x.ViewModels.Wizard.Screens;
 using RICBox.UI.WPF.Core.Plugins;
 using RICBox.UI.WPF.Core.Wizard;
 using System;
