@@ -101,7 +101,7 @@ class Device:
         gain_xsoc = float(REGISTERS[SH + "Rx0005.BrsMeasPgaGainSelXsoc"]["options"][self.shadow("Rx0005.BrsMeasPgaGainSelXsoc")])
         shift = (self.shadow("Rx0005.BrsMeasPgaXsocVal") - 32) * 512 if self.shadow("Rx0005.BrsMeasPgaXsocEna") else 0
         raw = _clamp(round(self.bridge_mv_per_v * gain * 16) - shift, -32768, 32767)
-        cond = _clamp(round(raw * (1 + self.shadow("Rx0016.BrsGainCoeff0") / 32768) + self.shadow("Rx0011.BrsOffsCoeff0")), 0, 32767)
+        cond = _clamp(round(raw * (1 + self.shadow("Rx0016.BrsGainCoeff0") / 2048) + self.shadow("Rx0011.BrsOffsCoeff0")), 0, 32767)
         t = self.temperature_c
         on = lambda ena, value: value if self.shadow("Rx0003." + ena) else 0
         results = {
@@ -285,10 +285,10 @@ class Raa2s425x:
         if missing or s["P1T0"] == s["P2T0"]:
             s["calibration_output_string"] = f"Result = 1\r\nPoints not measured or equal: {', '.join(missing or ['P1T0', 'P2T0'])}"
         else:
-            offset, gain = self.get(SH + "Rx0011.BrsOffsCoeff0"), 1 + self.get(SH + "Rx0016.BrsGainCoeff0") / 32768
+            offset, gain = self.get(SH + "Rx0011.BrsOffsCoeff0"), 1 + self.get(SH + "Rx0016.BrsGainCoeff0") / 2048
             (m1, t1), (m2, t2) = [((s[p + "T0"] - offset) / gain, s[p + "Target"] * 32767 / 100) for p in ("P1", "P2")]
             new_gain = (t2 - t1) / (m2 - m1)
-            coefficients = {"Rx0011.BrsOffsCoeff0": round(t1 - new_gain * m1), "Rx0016.BrsGainCoeff0": round((new_gain - 1) * 32768)}
+            coefficients = {"Rx0011.BrsOffsCoeff0": round(t1 - new_gain * m1), "Rx0016.BrsGainCoeff0": round((new_gain - 1) * 2048)}
             if not all(self.set(SH + name, value) for name, value in coefficients.items()):
                 s["calibration_output_string"] = f"Result = 2\r\nCoefficients out of range: {coefficients}"
             else:
