@@ -22,9 +22,9 @@ namespace RICBox.Product.R_RAA2S425x.Rbpac
         {
             if (context.DirectoryExists(context.VenvsDirectory.Path))
             {
-                // Only direct children named "<PluginName>-" plus any suffix count as this
-                // plugin's venvs.
-                return context.VenvsDirectory.GetDirectories($"{PluginName}-*", SearchScope.Current);
+                // Only direct children named "<PluginFactory.PluginName>-" plus any suffix, as
+                // CreateVenv names them, count as this plugin's venvs.
+                return context.VenvsDirectory.GetDirectories($"{PluginFactory.PluginName}-*", SearchScope.Current);
             }
 
             // A missing venvs root gives an empty list rather than an error.
