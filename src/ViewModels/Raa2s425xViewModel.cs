@@ -377,7 +377,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                     // Reads one register, then overwrites the virtual copy only if a diff range
                     // covers the offset, i.e. Offset <= offset <= Offset + Count - 1. Example:
                     // Offset 4 with 3 values covers 4 to 6.
-                    Raa2s425xProduct.ReadMemory(memoryName, offset, 1);
+                    Task.Run(() => Raa2s425xProduct.ReadMemory(memoryName, offset, 1)).GetAwaiter().GetResult();
                     if (Diffs.AllDiffs.FirstOrDefault(x => x.MemType == memoryName && x.Offset <= offset && !(x.Offset + x.VmValue.Count - 1 < offset)) != null)
                     {
                         if (memoryName == "Shadow")

@@ -5,6 +5,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq.Expressions;
+using System.Numerics;
 using ElmerexNET.Core;
 using ElmerexNET.Core.Events;
 using Python.Runtime;
@@ -149,6 +150,12 @@ namespace RICBox.Core.ViewModels
         bool ConnectWithCustomConnectionSettings();
         void Disconnect();
         void RefreshOverview();
+
+        // The host's read-all, write-all and register buttons call these.
+        void ReadAll();
+        void WriteAll();
+        BigInteger ReadRegister(int offset, string memoryName = null, string deviceId = null);
+        void WriteRegister(int offset, string memoryName = null, string deviceId = null);
     }
 
     public class ProductVM : PropertyChangedBase, IProductVM
@@ -233,5 +240,11 @@ namespace RICBox.Core.ViewModels
         public virtual void Dispose()
         {
         }
+
+        // A product view model that offers memory access implements these itself.
+        void IProductVM.ReadAll() => throw new NotSupportedException();
+        void IProductVM.WriteAll() => throw new NotSupportedException();
+        BigInteger IProductVM.ReadRegister(int offset, string memoryName, string deviceId) => throw new NotSupportedException();
+        void IProductVM.WriteRegister(int offset, string memoryName, string deviceId) => throw new NotSupportedException();
     }
 }

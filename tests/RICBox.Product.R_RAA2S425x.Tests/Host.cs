@@ -52,18 +52,40 @@ internal sealed class Host : IDisposable, IHandleEvent<GlobalStatus>
 
     public T Get<T>() => Scope.ServiceProvider.GetRequiredService<T>();
 
+    public List<RICBox.Core.ViewModels.MemoryDiff> Diffs(string memory) =>
+        ViewModel.Diffs.AllDiffs.Where(d => d.MemType == memory).ToList();
+
+    /// <summary>Waits for what a fire-and-forget call of the plug-in does.</summary>
+    public static void Eventually(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            Thread.Sleep(20);
+        }
+    }
+
     public object Field(string name) => ViewModel.DataFieldMap[name].ValueAsType;
 
     /// <summary>Sets the simulated chip's state (its sensor input, its link) in the driver stand-in.</summary>
     public void Chip(string attribute, object value) =>
         Device.Invoke(() => Device.PythonObject.GetAttr("device").SetAttr(attribute, value.ToPython()));
 
-    /// <summary>Connects, answering the Shadow question with <paramref name="overwriteShadow"/>.</summary>
+    /// <summary>
+    /// Connects as the host's button does, answering the Shadow question with
+    /// <paramref name="overwriteShadow"/>, and waits for the overwrites that Connect leaves running.
+    /// </summary>
     public bool Connect(bool overwriteShadow = true)
     {
         Windows.Answers.Enqueue(overwriteShadow);
-        return ViewModel.Connect(null);
+        var connected = Task.Run(() => ViewModel.Connect(null)).Result;
+        AfterConnect(overwriteShadow);
+        return connected;
     }
+
+    public void AfterConnect(bool overwriteShadow) =>
+        Eventually(() => Diffs("Nvm").Count == 0 && Diffs("OutMem").Count == 0 && (!overwriteShadow || Diffs("Shadow").Count == 0));
 
     public void Handle(GlobalStatus e) => Status.Add(e.Message);
 

@@ -228,10 +228,12 @@ class Raa2s425x:
 
     # Connection
     def connect(self):
-        """Powers the chip at the vdde setting (below 4.5 V it does not start), enters command mode and reads its memories."""
+        """Powers the chip at the vdde setting; from 4.5 V on it starts (Shadow loads from NVM, one
+        cycle runs), enters command mode, and its memories are read."""
         device = self.device.answer()
         device.supply = float(self.settings["vdde"])
         if device.supply >= 4.5:
+            device.mem["Shadow"] = list(device.mem["Nvm"])
             device.measure()
         self.procedures.enter_command_mode()
         self.settings["board_firmware_version"] = _DATA["board"]["firmware_version"]
