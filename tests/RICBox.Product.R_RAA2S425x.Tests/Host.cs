@@ -72,6 +72,14 @@ internal sealed class Host : IDisposable, IHandleEvent<GlobalStatus>
     public void Chip(string attribute, object value) =>
         Device.Invoke(() => Device.PythonObject.GetAttr("device").SetAttr(attribute, value.ToPython()));
 
+    /// <summary>Reads the simulated chip's state in the driver stand-in.</summary>
+    public T ChipState<T>(string attribute) =>
+        Device.Invoke(() => Device.PythonObject.GetAttr("device").GetAttr(attribute).As<T>());
+
+    /// <summary>Whether the driver stand-in holds a measurement result under this name.</summary>
+    public bool HasResult(string name) =>
+        Device.Invoke(() => Device.PythonObject.GetAttr("results").InvokeMethod("__contains__", new PyString(name)).As<bool>());
+
     /// <summary>
     /// Connects as the host's button does, answering the Shadow question with
     /// <paramref name="overwriteShadow"/>, and waits for the overwrites that Connect leaves running.
