@@ -9,33 +9,23 @@ public class CalibrationTests
     private const string XsocVal = "Shadow.ApplCfg.Rx0005.BrsMeasPgaXsocVal";
     private const string CondRsltBrs = "OutMem.OutMem.Rx0001.CondRsltBrs";
 
-    private static T Screen<T>(Host host) where T : Stylet.Screen
-    {
-        host.Connect();
-        var screen = host.Get<T>();
-        screen.Activate();
-        return screen;
-    }
-
-    private static long Long(object value) => Convert.ToInt64(value);
-
     [Fact]
     public async Task Analog_front_end_measures_finds_the_best_fit_sweeps_XSOC_and_takes_the_picked_step()
     {
         using var host = new Host();
-        var afe = Screen<AnalogFrontEndViewModel>(host);
+        var afe = host.ConnectedScreen<AnalogFrontEndViewModel>();
         host.Chip("bridge_mv_per_v", 0.6);
         await afe.Measure("P1T0");
-        Assert.Equal(Long(host.Field(CondRsltBrs)), Long(host.Field("P1T0")));
+        Assert.Equal(host.Number(CondRsltBrs), host.Number("P1T0"));
 
         await afe.Calculate();
         Assert.Equal("768", afe.BestFitCalculated[GainSel]);
-        Assert.Equal(9L, Long(host.Field(GainSel)));
+        Assert.Equal(9L, host.Number(GainSel));
         Assert.Contains("Best fit values calculated", host.Status);
 
         host.Windows.Answers.Enqueue(true);
         await afe.RunXSOCSweep();
-        Assert.Equal(21L, Long(host.Field(GainSel)));
+        Assert.Equal(21L, host.Number(GainSel));
         Assert.Equal(Enumerable.Range(28, 8).Select(n => n.ToString()), afe.RunXsocAdjStrtSelLabel);
         Assert.DoesNotContain(host.Ui.Messages, m => m.Caption == "XSOC adjustment");
         // Step 3 is XSOC 31: 0.6 mV/V * 768 * 16 + 512.
@@ -47,16 +37,16 @@ public class CalibrationTests
         Assert.True(afe.RunXsocAdjStrtSelSelected[4].Value);
         afe.RunXsocAdjStrtSelSelected[3].Value = true;
         afe.RunXsocAdjStrtSelSelected[4].Value = false;
-        Assert.Equal(31L, Long(host.Field(XsocVal)));
+        Assert.Equal(31L, host.Number(XsocVal));
         Assert.Equal("31", afe.BestFitCalculated[XsocVal]);
-        Assert.Equal(7885L, Long(host.Field("selected_run_xsoc_adj_results")));
+        Assert.Equal(7885L, host.Number("selected_run_xsoc_adj_results"));
     }
 
     [Fact]
     public async Task Analog_front_end_refuses_a_resolution_of_16_bits_reports_the_drivers_limit_and_zooms()
     {
         using var host = new Host();
-        var afe = Screen<AnalogFrontEndViewModel>(host);
+        var afe = host.ConnectedScreen<AnalogFrontEndViewModel>();
         var map = host.ViewModel.DataFieldMap;
         await afe.WriteShadow("BestFit");
         Assert.Equal(("Alert", "Shadow write failed", "Information"), host.Ui.Messages.Last());
@@ -80,8 +70,8 @@ public class CalibrationTests
         host.Windows.Answers.Enqueue(true);
         await afe.CalculateDigitalZoom();
         // The measured span 2136 zooms by 2^3 to 52.15 % of full scale.
-        Assert.Equal(2136L, Long(host.Field("P2T0")) - Long(host.Field("P1T0")));
-        Assert.Equal(3L, Long(host.Field("Shadow.ApplCfg.Rx000C.BrsMeasZoom")));
+        Assert.Equal(2136L, host.Number("P2T0") - host.Number("P1T0"));
+        Assert.Equal(3L, host.Number("Shadow.ApplCfg.Rx000C.BrsMeasZoom"));
         Assert.Equal("52.15", afe.ExpectedSignalSpan);
         await host.Device.ReadMemory("Shadow", 12, 1);
         Assert.Empty(host.Diffs("Shadow"));
@@ -91,16 +81,16 @@ public class CalibrationTests
     public async Task Bridge_calibration_measures_points_and_temperatures_calculates_and_writes_the_coefficients()
     {
         using var host = new Host();
-        var bridge = Screen<BridgeCalibrationViewModel>(host);
+        var bridge = host.ConnectedScreen<BridgeCalibrationViewModel>();
         var map = host.ViewModel.DataFieldMap;
         host.Chip("bridge_mv_per_v", 2.0);
         await bridge.Measure("P2T1");
-        Assert.Equal(Long(host.Field(CondRsltBrs)), Long(host.Field("P2T1")));
-        Assert.Equal((25 + 40) * 128L, Long(host.Field("T1")));
+        Assert.Equal(host.Number(CondRsltBrs), host.Number("P2T1"));
+        Assert.Equal((25 + 40) * 128L, host.Number("T1"));
         map["Shadow.ApplCfg.Rx000C.BrsCondTSel"].SetAndLock(0);
         host.Chip("temperature_c", 85.0);
         await bridge.MeasureTemp("T2");
-        Assert.Equal((85 + 50) * 128L, Long(host.Field("T2")));
+        Assert.Equal((85 + 50) * 128L, host.Number("T2"));
 
         await bridge.Measure("P2T0");
         map["P1T0"].SetAndLock(host.Field("P2T0"));
@@ -118,7 +108,7 @@ public class CalibrationTests
         await bridge.WriteShadow();
         host.Chip("bridge_mv_per_v", 2.0);
         await host.Device.StartMeasurementCycle();
-        Assert.InRange(Long(host.Field(CondRsltBrs)), 29480, 29500);
+        Assert.InRange(host.Number(CondRsltBrs), 29480, 29500);
     }
 
     [Fact]
@@ -151,7 +141,7 @@ public class CalibrationTests
     public async Task Output_config_reads_the_analog_output_sets_the_DAC_and_updates_or_keeps_the_DAC_targets()
     {
         using var host = new Host();
-        var output = Screen<OutputConfigViewModel>(host);
+        var output = host.ConnectedScreen<OutputConfigViewModel>();
         var map = host.ViewModel.DataFieldMap;
         await output.SetDAC("Max");
         await output.ReadAnalog("Max");

@@ -68,6 +68,17 @@ internal sealed class Host : IDisposable, IHandleEvent<GlobalStatus>
 
     public object Field(string name) => ViewModel.DataFieldMap[name].ValueAsType;
 
+    public long Number(string name) => Convert.ToInt64(Field(name));
+
+    /// <summary>Connects, then activates a screen of the scope as the host shows a tab.</summary>
+    public T ConnectedScreen<T>() where T : Screen
+    {
+        Connect();
+        var screen = Get<T>();
+        screen.Activate();
+        return screen;
+    }
+
     /// <summary>Sets the simulated chip's state (its sensor input, its link) in the driver stand-in.</summary>
     public void Chip(string attribute, object value) =>
         Device.Invoke(() => Device.PythonObject.GetAttr("device").SetAttr(attribute, value.ToPython()));

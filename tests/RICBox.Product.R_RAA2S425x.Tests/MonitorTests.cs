@@ -5,16 +5,6 @@ namespace RICBox.Product.R_RAA2S425x.Tests;
 /// <summary>The safety monitor tabs and the two reading loops on a connected chip.</summary>
 public class MonitorTests
 {
-    private static long Long(object value) => Convert.ToInt64(value);
-
-    private static T Screen<T>(Host host) where T : Stylet.Screen
-    {
-        host.Connect();
-        var screen = host.Get<T>();
-        screen.Activate();
-        return screen;
-    }
-
     [Fact]
     public void Safety_monitor_tabs_follow_the_part_and_the_4253_adds_its_extra_checks()
     {
@@ -28,16 +18,16 @@ public class MonitorTests
         hardware.Activate();
         hardware.ModifyAll("0");
         Assert.Equal(7, hardware.FieldsList.Count);
-        Assert.All(hardware.FieldsList, field => Assert.Equal(0L, Long(field.ValueAsType)));
-        Assert.Equal(0L, Long(host.Field("Shadow.ApplCfg.Rx002C.InitFaultToTempDmEna")));
-        Assert.Equal(1L, Long(host.Field("Shadow.ApplCfg.Rx002C.BrsRawRngChkEna")));
+        Assert.All(hardware.FieldsList, field => Assert.Equal(0L, Convert.ToInt64(field.ValueAsType)));
+        Assert.Equal(0L, host.Number("Shadow.ApplCfg.Rx002C.InitFaultToTempDmEna"));
+        Assert.Equal(1L, host.Number("Shadow.ApplCfg.Rx002C.BrsRawRngChkEna"));
 
         var failure = safety.Items.OfType<FailureConfirmationViewModel>().Single();
         failure.Activate();
         failure.ModifyAll("1");
         Assert.Equal(16, failure.FieldsList.Count);
         Assert.Equal("Shadow.ApplCfg.Rx002E.VddaRngFailcntSel", failure.FieldsList[1].CanonicalName);
-        Assert.All(failure.FieldsList, field => Assert.Equal(1L, Long(field.ValueAsType)));
+        Assert.All(failure.FieldsList, field => Assert.Equal(1L, Convert.ToInt64(field.ValueAsType)));
 
         var monitor = safety.Items.OfType<ApplicationMonitorViewModel>().Single();
         monitor.Activate();
@@ -49,7 +39,7 @@ public class MonitorTests
     public async Task Sensor_supervision_measures_by_calibration_type_calculates_limits_and_writes_by_mode()
     {
         using var host = new Host();
-        var brsc = Screen<SensorSupervisionViewModel>(host);
+        var brsc = host.ConnectedScreen<SensorSupervisionViewModel>();
         var map = host.ViewModel.DataFieldMap;
         await brsc.Calculate();
         Assert.Equal(("Alert", "Limits calculation failed", "Bridge-Sensor Supervision"), host.Ui.Messages.Last());
@@ -69,8 +59,8 @@ public class MonitorTests
 
         // 5 kOhm measures 100 * 128, so the limits are 90 and 110.
         await brsc.Calculate();
-        Assert.Equal(90L, Long(host.Field("Shadow.ApplCfg.Rx0033.BrscLimMin")));
-        Assert.Equal(110L, Long(host.Field("Shadow.ApplCfg.Rx0033.BrscLimMax")));
+        Assert.Equal(90L, host.Number("Shadow.ApplCfg.Rx0033.BrscLimMin"));
+        Assert.Equal(110L, host.Number("Shadow.ApplCfg.Rx0033.BrscLimMax"));
         map["brsc_mode"].SetAndLock(1);
         host.Windows.Answers.Enqueue(true);
         await brsc.WriteShadow();
@@ -87,7 +77,7 @@ public class MonitorTests
     public async Task Common_mode_voltage_acquires_points_calculates_coefficients_and_limits_and_writes_by_type()
     {
         using var host = new Host("RAA2S4253B");
-        var cmv = Screen<CommonModeVoltageViewModel>(host);
+        var cmv = host.ConnectedScreen<CommonModeVoltageViewModel>();
         var map = host.ViewModel.DataFieldMap;
         await cmv.AcquireInitialData();
         host.Chip("temperature_c", 125.0);
@@ -97,8 +87,8 @@ public class MonitorTests
         Assert.Contains("Coefficients calculated", host.Status);
         await cmv.CalculateLimits();
         // The common mode reads 127 at 25 °C and 137 at 125 °C; the limits keep 10 from both.
-        Assert.Equal(127L - 10, Long(host.Field("Shadow.ApplCfg.Rx0036.CmvLimMin")));
-        Assert.Equal(137L + 10, Long(host.Field("Shadow.ApplCfg.Rx0036.CmvLimMax")));
+        Assert.Equal(127L - 10, host.Number("Shadow.ApplCfg.Rx0036.CmvLimMin"));
+        Assert.Equal(137L + 10, host.Number("Shadow.ApplCfg.Rx0036.CmvLimMax"));
 
         host.Windows.Answers.Enqueue(true);
         await cmv.WriteShadow();
@@ -116,7 +106,7 @@ public class MonitorTests
     public async Task Application_monitor_rows_status_list_cycle_gain_check_and_modify_all()
     {
         using var host = new Host();
-        var monitor = Screen<ApplicationMonitorViewModel>(host);
+        var monitor = host.ConnectedScreen<ApplicationMonitorViewModel>();
         var map = host.ViewModel.DataFieldMap;
         Assert.Equal(Enumerable.Range(0, 16).Reverse(), monitor.FailureStatusList.Select(s => s.Number));
         Assert.All(monitor.FailureStatusList, status => Assert.True(status.IsAvailable));
@@ -126,10 +116,10 @@ public class MonitorTests
         Assert.Equal(host.Field("OutMem.OutMem.Rx0001.CondRsltBrs").ToString(), brs.DataForLimitCheck);
         Assert.Equal((25 + 40).ToString(), monitor.FieldsList[3].DataForLimitCheck);
         brs.DisCheck = true;
-        Assert.Equal(0L, Long(host.Field("Shadow.ApplCfg.Rx002F.BrsLimMin")));
-        Assert.Equal(32767L, Long(host.Field("Shadow.ApplCfg.Rx0030.BrsLimMax")));
+        Assert.Equal(0L, host.Number("Shadow.ApplCfg.Rx002F.BrsLimMin"));
+        Assert.Equal(32767L, host.Number("Shadow.ApplCfg.Rx0030.BrsLimMax"));
         brs.DisCheck = false;
-        Assert.Equal(1000L, Long(host.Field("Shadow.ApplCfg.Rx002F.BrsLimMin")));
+        Assert.Equal(1000L, host.Number("Shadow.ApplCfg.Rx002F.BrsLimMin"));
         map["Shadow.ApplCfg.Rx002F.BrsLimMin"].SetAndLock(0);
         map["Shadow.ApplCfg.Rx0030.BrsLimMax"].SetAndLock(32767);
         Assert.True(brs.DisCheck);
@@ -141,26 +131,26 @@ public class MonitorTests
         Assert.True(monitor.IsCycleRunning);
         await monitor.ReadOutput();
         Assert.Equal("BrsRngStatus: ", monitor.FailureStatusList.Single(s => s.Number == 1).ToolTip);
-        Assert.Equal(1L, Long(host.Field("OutMem.OutMem.Rx001F.BrsRngStatus")));
+        Assert.Equal(1L, host.Number("OutMem.OutMem.Rx001F.BrsRngStatus"));
 
         map["Shadow.ApplCfg.Rx0003.GainMeasEna"].SetAndLock(1);
         await monitor.ApplyAfeGainCheckSettings();
         Assert.False(monitor.IsCycleRunning);
         await host.Device.StartMeasurementCycle();
         await monitor.Calculate();
-        Assert.Equal(96L + 20, Long(host.Field("gain_1_lim_max")));
-        Assert.Equal(96L - 20, Long(host.Field("Shadow.ApplCfg.Rx0034.Gain1LimMin")));
+        Assert.Equal(96L + 20, host.Number("gain_1_lim_max"));
+        Assert.Equal(96L - 20, host.Number("Shadow.ApplCfg.Rx0034.Gain1LimMin"));
 
         monitor.ModifyAll("0");
         Assert.False(monitor.IsDisableAll);
-        Assert.Equal(0L, Long(host.Field("Shadow.ApplCfg.Rx0003.TMeasEna")));
-        Assert.Equal(0L, Long(host.Field("Shadow.ApplCfg.Rx002C.AdcRngShChkEna")));
-        Assert.Equal(0L, Long(host.Field("Shadow.ApplCfg.Rx0031.TLimMin")));
+        Assert.Equal(0L, host.Number("Shadow.ApplCfg.Rx0003.TMeasEna"));
+        Assert.Equal(0L, host.Number("Shadow.ApplCfg.Rx002C.AdcRngShChkEna"));
+        Assert.Equal(0L, host.Number("Shadow.ApplCfg.Rx0031.TLimMin"));
         monitor.ModifyAll("1");
-        Assert.Equal(1L, Long(host.Field("Shadow.ApplCfg.Rx0003.TMeasEna")));
-        Assert.Equal(1L, Long(host.Field("Shadow.ApplCfg.Rx002C.AdcRngShChkEna")));
-        Assert.Equal(10L, Long(host.Field("Shadow.ApplCfg.Rx0031.TLimMin")));
-        Assert.Equal(100L, Long(host.Field("Shadow.ApplCfg.Rx0030.BrsLimMax")));
+        Assert.Equal(1L, host.Number("Shadow.ApplCfg.Rx0003.TMeasEna"));
+        Assert.Equal(1L, host.Number("Shadow.ApplCfg.Rx002C.AdcRngShChkEna"));
+        Assert.Equal(10L, host.Number("Shadow.ApplCfg.Rx0031.TLimMin"));
+        Assert.Equal(100L, host.Number("Shadow.ApplCfg.Rx0030.BrsLimMax"));
     }
 
     [Fact]
@@ -199,7 +189,7 @@ public class MonitorTests
     public async Task Continuous_reading_loops_until_stopped_and_brings_readings_to_both_series()
     {
         using var host = new Host();
-        var reading = Screen<ContinuousOutputReadViewModel>(host);
+        var reading = host.ConnectedScreen<ContinuousOutputReadViewModel>();
         Assert.Equal(17, reading.OutputRegisters.Count);
         Assert.Equal("OutMem.OutMem.Rx0000.reserved", reading.OutputRegisters[0].CanonicalName);
         Assert.Equal(new[] { "OutMem", "00h", "10h" }, reading.RowsOutputRegisters);
@@ -233,7 +223,7 @@ public class MonitorTests
     public async Task Normal_mode_reads_the_analog_output_in_percent_until_stopped_and_returns_to_command_mode()
     {
         using var host = new Host();
-        var normal = Screen<NormalModeViewModel>(host);
+        var normal = host.ConnectedScreen<NormalModeViewModel>();
         await normal.ReadAnalog();
         Assert.False(host.ViewModel.IsInCommandMode);
         Assert.True(host.ViewModel.IsReading);
