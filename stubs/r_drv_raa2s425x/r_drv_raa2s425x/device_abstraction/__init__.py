@@ -1,0 +1,1 @@
+# Stand-in for the driver's device_abstraction package: see raa2s425x.py.
