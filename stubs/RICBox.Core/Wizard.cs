@@ -19,13 +19,12 @@ namespace RICBox.UI.WPF.Core.Wizard
 
     public class ScreenEntry<TContext>
     {
+        /// <summary>The name is the host's key for the screen; the conductor only makes it.</summary>
         public ScreenEntry(string name, Func<WizardScreen<TContext>> create)
         {
-            Name = name;
             Create = create;
         }
 
-        public string Name { get; }
         public Func<WizardScreen<TContext>> Create { get; }
     }
 
