@@ -443,6 +443,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                     // only after confirmation.
                     foreach (var memory in new string[] { "Nvm", "OutMem", "Shadow" })
                     {
+                        await Raa2s425xProduct.ReadMemory(memory);
                         if (Diffs.AllDiffs.Any(x => x.MemType == memory))
                         {
                             if (memory == "Shadow")

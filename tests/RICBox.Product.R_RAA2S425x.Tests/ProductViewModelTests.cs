@@ -44,13 +44,17 @@ public class ProductViewModelTests
     }
 
     [Fact]
-    public async Task ReadAll_overwrites_after_the_question_and_WriteAll_writes_only_when_the_first_question_is_answered_yes()
+    public async Task ReadAll_reads_the_chip_and_overwrites_after_the_question_and_WriteAll_writes_only_when_the_first_question_is_answered_yes()
     {
         using var host = new Host();
         host.Connect(overwriteShadow: false);
+        // The chip measures again at another temperature: Read all brings its new OutMem.
+        host.Chip("temperature_c", 85.0);
+        await host.Device.StartCycleShadow();
         host.Windows.Answers.Enqueue(true);
         host.ViewModel.ReadAll();
         Host.Eventually(() => host.Diffs("Shadow").Count == 0);
+        Assert.Equal((85 + 40) * 128L, host.Number("OutMem.OutMem.Rx0002.CondRsltTAzc"));
 
         host.ViewModel.DataFieldMap[GainCoeff].SetAndLock(11);
         host.Windows.Answers.Enqueue(false);
