@@ -46,7 +46,7 @@ namespace RICBox.Product.R_RAA2S425x
             325.71,
             384.0,
             456.0,
-            547.57
+            548.57
         };
     }
 }
