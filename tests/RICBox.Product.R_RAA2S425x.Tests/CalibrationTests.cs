@@ -69,10 +69,10 @@ public class CalibrationTests
         host.Windows.Answers.Enqueue(true);
         host.Windows.Answers.Enqueue(true);
         await afe.CalculateDigitalZoom();
-        // The measured span 2136 zooms by 2^3 to 52.15 % of full scale.
+        // The measured span 2136 zooms by 2^3; it is 1 mV/V at gain 96 with the gain coefficient 800.
         Assert.Equal(2136L, host.Number("P2T0") - host.Number("P1T0"));
         Assert.Equal(3L, host.Number("Shadow.ApplCfg.Rx000C.BrsMeasZoom"));
-        Assert.Equal("52.15", afe.ExpectedSignalSpan);
+        Assert.Equal("1", afe.ExpectedSignalSpan);
         await host.Device.ReadMemory("Shadow", 12, 1);
         Assert.Empty(host.Diffs("Shadow"));
     }

@@ -318,7 +318,9 @@ class Raa2s425x:
         span = abs(self.settings["P2T0"] - self.settings["P1T0"])
         zoom = _clamp(int(math.log2(32767 / span)), 0, 15)
         self.set(SH + "Rx000C.BrsMeasZoom", zoom)
-        self.set("signal_span", round(span * 2 ** zoom / 32767 * 100, 2))
+        # Back to mV/V through the PGA gain, the 16 counts and the gain coefficient that measure applies.
+        gain = float(REGISTERS[SH + "Rx0005.BrsMeasPgaGainSel"]["options"][self.get(SH + "Rx0005.BrsMeasPgaGainSel")])
+        self.set("signal_span", round(span / (gain * 16 * (1 + self.get(SH + "Rx0016.BrsGainCoeff0") / 2048)), 2))
 
     def _calibrate_DacTargets(self):
         s = self.settings
