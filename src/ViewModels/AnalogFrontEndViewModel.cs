@@ -357,7 +357,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 // The adjusted snapshot is refreshed on leaving the view, and a missing field
                 // keeps the previous snapshot.
-                _adjusted = ParametersDictionary();
+                _adjusted = ParametersDictionary() ?? _adjusted;
             }
             catch (KeyNotFoundException)
             {
@@ -493,9 +493,9 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 xsoc_field.SetAndLock(actual_value);
                 // The chosen step also replaces the XSOC entry in the best fit set, so a later
-                // "BestFit" write keeps the user's pick. This needs Calculate or
-                // CalculateDigitalZoom to have run first.
-                _bestFitCalculated![xsoc_field.CanonicalName] = value_to_set;
+                // "BestFit" write keeps the user's pick. Without a best fit set (no Calculate or
+                // CalculateDigitalZoom since the view was last left) only the field is set.
+                _bestFitCalculated?[xsoc_field.CanonicalName] = value_to_set;
                 NotifyOfPropertyChange(nameof(BestFitCalculated));
             }
 

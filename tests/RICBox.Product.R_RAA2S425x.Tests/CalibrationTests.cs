@@ -40,6 +40,12 @@ public class CalibrationTests
         Assert.Equal(31L, host.Number(XsocVal));
         Assert.Equal("31", afe.BestFitCalculated[XsocVal]);
         Assert.Equal(7885L, host.Number("selected_run_xsoc_adj_results"));
+
+        // Leaving the tab drops the best fit set; a step picked after that still sets XSOC.
+        afe.Deactivate();
+        afe.Activate();
+        afe.RunXsocAdjStrtSelSelected[2].Value = true;
+        Assert.Equal(30L, host.Number(XsocVal));
     }
 
     [Fact]
