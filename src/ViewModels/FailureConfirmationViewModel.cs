@@ -302,9 +302,9 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             while ((matched != 0) || (index <= 1))
             {
 
-                // With a zero decrement the counter never drains, so the simulation stops after
-                // 110 samples.
-                if ((dec == 0) && (index == DEFAULTDURATION)) break;
+                // With a zero decrement, as set or as truncated above, the counter never drains,
+                // so the simulation stops after 110 samples.
+                if ((_decrement == 0) && (index == DEFAULTDURATION)) break;
 
                 // The last element is 0 after a clean sample and 1 during the fault, so once the
                 // index reaches past those values a clean sample is appended each pass and the

@@ -174,6 +174,10 @@ public class MonitorTests
         Assert.True(failure.IsFailureCounterDecrement1Zero);
         // A counter that never drains stops after 110 samples, each but the last drawn as two rows.
         Assert.Equal(2 * 110 - 1, failure.ChartData1.Rows.Cast<System.Data.DataRow>().Count(r => (string)r["line"] == "Failure Counter"));
+        // Decrement 0.5 of increment 1 truncates to no decrement: it stops after 110 samples too.
+        map["Shadow.ApplCfg.Rx002D.Failcnt1Dec"].SetAndLock(1);
+        map["Shadow.ApplCfg.Rx002D.Failcnt1Inc"].SetAndLock(0);
+        Assert.Equal(2 * 110 - 1, failure.ChartData1.Rows.Cast<System.Data.DataRow>().Count(r => (string)r["line"] == "Failure Counter"));
 
         var watchdog = host.Get<WatchdogViewModel>();
         watchdog.Activate();
