@@ -64,6 +64,8 @@ public class ContinuousOutputReadViewModel : Screen, IHandleEvent<ConnectionChan
     {
         try
         {
+            // A loop that is still running is stopped before its token source is replaced.
+            _cts?.Cancel();
             _cts = new CancellationTokenSource();
 
             CleanGraph();

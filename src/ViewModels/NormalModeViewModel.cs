@@ -115,6 +115,8 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         {
             try
             {
+                // A loop that is still running is stopped before its token source is replaced.
+                _cts?.Cancel();
                 _cts = new CancellationTokenSource();
 
                 await Raa2s425xViewModel.Raa2s425xProduct.EnterNormalMode();

@@ -198,6 +198,8 @@ public class MonitorTests
         Assert.Equal("OutMem.OutMem.Rx0000.reserved", reading.OutputRegisters[0].CanonicalName);
         Assert.Equal(new[] { "OutMem", "00h", "10h" }, reading.RowsOutputRegisters);
 
+        // Starting again while reading replaces the loop; Stop must still end every loop.
+        await reading.ReadMemory();
         await reading.ReadMemory();
         Assert.True(host.ViewModel.IsReading);
         Assert.True(host.ChipState<bool>("running"));
@@ -211,6 +213,9 @@ public class MonitorTests
         await reading.StopReadMemory();
         Assert.False(host.ViewModel.IsReading);
         Assert.False(host.ChipState<bool>("running"));
+        var readings = reading.MaxXAxis;
+        Thread.Sleep(500);
+        Assert.Equal(readings, reading.MaxXAxis);
 
         var map = host.ViewModel.DataFieldMap;
         Assert.Equal(80, reading.SetDelay());
@@ -234,6 +239,7 @@ public class MonitorTests
 
         // CondRsltBrs 2016 of 32767 drives the output to 6.15 %, 63 of 1023 on the 10-bit adapter.
         Host.Eventually(() => normal.AnalogReadingRaw == "63");
+        await normal.ReadAnalog();
         Assert.Equal("6.15", normal.AnalogReading);
         host.ViewModel.DataFieldMap["adapter_name"].SetAndLock("rsense");
         Host.Eventually(() => normal.AnalogReadingRaw == "252");
@@ -245,6 +251,9 @@ public class MonitorTests
         await normal.StopReadAnalog();
         Assert.True(host.ViewModel.IsInCommandMode);
         Assert.False(host.ViewModel.IsReading);
+        var readings = normal.MaxXAxis;
+        Thread.Sleep(500);
+        Assert.Equal(readings, normal.MaxXAxis);
 
         var map = host.ViewModel.DataFieldMap;
         Assert.Equal(120, normal.SetDelay());
