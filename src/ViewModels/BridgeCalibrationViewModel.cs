@@ -304,12 +304,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 await Raa2s425xViewModel.Raa2s425xProduct.Calibrate("Bridge");
             }
 
+            // Both a successful and a failed run change the log, so the log button is refreshed.
+            NotifyOfPropertyChange(nameof(CanShowCalibrationLog));
+
             if (Raa2s425xViewModel.DataFieldMap["calibration_output_string"].ValueAsType?.ToString().StartsWith("Result = 0", StringComparison.InvariantCulture) ?? false)
             {
                 Raa2s425xViewModel.SendStatusBarMessage("Calibration successful");
-                // The log button is refreshed only on success, so after a failed calculation its
-                // enabled state is not re-evaluated here.
-                NotifyOfPropertyChange(nameof(CanShowCalibrationLog));
             }
             else
             {

@@ -754,13 +754,14 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 await Raa2s425xViewModel.Raa2s425xProduct.Calibrate("Bridge");
             }
 
+            // Both a successful and a failed run change the log, so the log button is refreshed.
+            NotifyOfPropertyChange(nameof(CanShowCalibrationLog));
+
             // Success is recognised only by the log text starting with "Result = 0". A null log
             // counts as failure.
             if (Raa2s425xViewModel.DataFieldMap["calibration_output_string"].ValueAsType?.ToString().StartsWith("Result = 0", StringComparison.InvariantCulture) ?? false)
             {
                 Raa2s425xViewModel.SendStatusBarMessage("Calibration successful");
-                // Refresh is sent only on success, although a failed run also changes the log.
-                NotifyOfPropertyChange(nameof(CanShowCalibrationLog));
             }
             else
             {

@@ -172,6 +172,13 @@ public class CalibrationTests
         await output.SetDAC("Max");
         Assert.Equal(("Error", "Invalid max value.", "Set DAC Error"), host.Ui.Messages.Last());
 
+        // A failed calculation fills the empty log, so the log button is refreshed.
+        var changed = new List<string>();
+        output.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        await output.Calculate();
+        Assert.Equal(("Alert", "Calibration failed", "Calibration Result"), host.Ui.Messages.Last());
+        Assert.Contains(nameof(output.CanShowCalibrationLog), changed);
+
         host.ViewModel.DataFieldMap["P1T0"].SetAndLock(1000);
         host.ViewModel.DataFieldMap["P2T0"].SetAndLock(9000);
         await output.Calculate();
