@@ -306,8 +306,9 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
         public new void Disconnect()
         {
-            // Disconnect is skipped when not in command mode or while a read is running.
-            if (CanExecuteCommandModeCommand())
+            // Disconnect is skipped while a read is running; a link that did not reach command
+            // mode can still be closed.
+            if (IsConnected && !IsReading)
             {
                 base.Disconnect();
                 RaiseCanExecuteChangedProductVM();

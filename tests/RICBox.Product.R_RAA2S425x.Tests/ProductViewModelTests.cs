@@ -38,9 +38,9 @@ public class ProductViewModelTests
         Assert.Contains(("Error", "Failed to enter command mode", "Error"), host.Ui.Messages);
         Assert.Empty(host.Windows.Shown);
 
-        // Disconnect needs command mode, so the link stays up.
+        // Disconnect still closes the link.
         host.ViewModel.Disconnect();
-        Assert.True(host.ViewModel.IsConnected);
+        Assert.False(host.ViewModel.IsConnected);
     }
 
     [Fact]
