@@ -337,11 +337,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         }
 
         /// <summary>
-        /// Any property change on the shared view model re-raises all guards, because
-        /// CanExecuteCommandModeCommand reads more than one of its properties.
+        /// Any property change on the shared view model re-raises the command-mode indicator and
+        /// all guards, because CanExecuteCommandModeCommand reads more than one of its properties.
         /// </summary>
         private void Raa2s425xViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
+            NotifyOfPropertyChange(() => InCommandModeVisible);
             NotifyOfPropertyChange(() => CanBtnReadClick);
             NotifyOfPropertyChange(() => CanBtnWriteClick);
             NotifyOfPropertyChange(() => CanBtnCopyClick);

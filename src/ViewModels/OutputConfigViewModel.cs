@@ -848,7 +848,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 new DataColumn("output", typeof(string)),
                 new DataColumn("step", typeof(double)),
-                new DataColumn("value", typeof(int)),
+                new DataColumn("value", typeof(double)),
             });
 
             _eventAggregator.Subscribe(this);

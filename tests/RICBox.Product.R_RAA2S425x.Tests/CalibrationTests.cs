@@ -201,7 +201,7 @@ public class CalibrationTests
 
         // Normal mode: on at 40 % (X 20), off at 40 - 5 % (X 83).
         Assert.Equal(new[] { -1000.0, 20, 20, 83, 83, 1000 }, Steps());
-        Assert.Equal(new[] { 10, 10, 90, 90, 10, 10 }, output.ChartData.Rows.Cast<System.Data.DataRow>().Select(r => (int)r["value"]));
+        Assert.Equal(new[] { 10.0, 10, 90, 90, 10, 10 }, output.ChartData.Rows.Cast<System.Data.DataRow>().Select(r => (double)r["value"]));
         map["Shadow.ApplCfg.Rx0028.SwitchMd"].SetAndLock(1);
         map["Shadow.ApplCfg.Rx0024.SwitchDly0Sel"].SetAndLock(5);
         // Window mode: on from 40 % to 60 + 5 % (X 20 to 26.25), second window 60 % to 40 - 5 % shifted by 0.8 * delay 5.
