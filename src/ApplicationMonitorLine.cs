@@ -15,7 +15,7 @@ namespace RICBox.Product.R_RAA2S425x
         private readonly int? _customUpperLimitOnDisable;
 
         // Used for calculating  DataForLimitCheck
-        private readonly int? _substract;
+        private readonly int? _subtract;
         private readonly int? _divider;
 
         private bool? _disCheck = false;
@@ -58,14 +58,14 @@ namespace RICBox.Product.R_RAA2S425x
         }
 
         /// <summary>
-        /// Fixed-limit form: the shown value is the output minus substract, and the row has no
+        /// Fixed-limit form: the shown value is the output minus subtract, and the row has no
         /// limit fields to lock.
         /// </summary>
-        public ApplicationMonitorLine(IDataFieldLiveVM outMemField, IDataFieldLiveVM measEnaField, int substract, IDataFieldLiveVM enaCheckField, int upperLimit, int lowerLimit, bool isThickSeparator = false)
+        public ApplicationMonitorLine(IDataFieldLiveVM outMemField, IDataFieldLiveVM measEnaField, int subtract, IDataFieldLiveVM enaCheckField, int upperLimit, int lowerLimit, bool isThickSeparator = false)
         {
             OutMemField = outMemField;
             MeasEnaField = measEnaField;
-            _substract = substract;
+            _subtract = subtract;
             EnaCheckField = enaCheckField;
             UpperLimit = upperLimit.ToString(CultureInfo.InvariantCulture);
             LowerLimit = lowerLimit.ToString(CultureInfo.InvariantCulture);
@@ -124,11 +124,11 @@ namespace RICBox.Product.R_RAA2S425x
             get
             {
                 string data = string.Empty;
-                if (_substract is not null)
+                if (_subtract is not null)
                 {
                     if (int.TryParse(OutMemField.ValueAsType?.ToString(), out int memData))
                     {
-                        data = (memData - _substract)?.ToString();
+                        data = (memData - _subtract)?.ToString();
                     }
                 }
                 else if (_divider is not null)

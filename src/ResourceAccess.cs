@@ -42,12 +42,12 @@ namespace RICBox.Product.R_RAA2S425x
         /// </summary>
         private void AcquireLock()
         {
-            bool conditionVariable = false;
-            System.Threading.Monitor.TryEnter(_lock, ref conditionVariable);
-            while (!conditionVariable)
+            bool lockTaken = false;
+            System.Threading.Monitor.TryEnter(_lock, ref lockTaken);
+            while (!lockTaken)
             {
                 Thread.Sleep(Random.Shared.Next(2, 20));
-                Monitor.TryEnter(_lock, ref conditionVariable);
+                Monitor.TryEnter(_lock, ref lockTaken);
             }
 
             return;

@@ -293,7 +293,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx0014.MeasRsltPtatAz"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.PtatMeasEna"], GAINRANGE["0"],Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002C.AdcRngShChkEna"], 0x600, -0x600, true),
                 new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx0008.CondRsltBrsc"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.BrscMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMin"],false,default),
             };
-            // These extra monitors exist only on the SG4253, matching Is4253.
+            // These extra monitors exist only on the RAA2S4253, matching Is4253.
             if (Raa2s425xViewModel.PartNumber == (int)Part.RAA2S4253)
             {
                 FieldsList.Add(new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx000A.CondRsltCmv"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.CmvMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMin"],false,default));

@@ -286,7 +286,7 @@ public class ContinuousOutputReadViewModel : Screen, IHandleEvent<ConnectionChan
         Raa2s425xViewModel.DataFieldMap["continuous_reading_points"].PropertyChanged +=
             ContinuousReadingPoints_PropertyChanged;
         Raa2s425xViewModel.DataFieldMap["continuous_reading_delay"].PropertyChanged +=
-            ContinuousReadingDelayCustom_PropertyChanged;
+            ContinuousReadingDelay_PropertyChanged;
 
         _eventAggregator.Subscribe(this);
     }
@@ -323,7 +323,7 @@ public class ContinuousOutputReadViewModel : Screen, IHandleEvent<ConnectionChan
             Raa2s425xViewModel.DataFieldMap["continuous_reading_points"].PropertyChanged -=
                 ContinuousReadingPoints_PropertyChanged;
             Raa2s425xViewModel.DataFieldMap["continuous_reading_delay"].PropertyChanged -=
-                ContinuousReadingDelayCustom_PropertyChanged;
+                ContinuousReadingDelay_PropertyChanged;
         }
 
         _eventAggregator.Unsubscribe(this);
@@ -386,7 +386,7 @@ public class ContinuousOutputReadViewModel : Screen, IHandleEvent<ConnectionChan
         NotifyOfPropertyChange(() => MinXAxis);
     }
     
-    private void ContinuousReadingDelayCustom_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void ContinuousReadingDelay_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         NotifyOfPropertyChange(() => IsCustomDelay);
     }

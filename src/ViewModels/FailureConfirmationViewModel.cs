@@ -18,7 +18,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
     /// </summary>
     public class FailureConfirmationViewModel:Screen
     {
-        private const int DEFAULFAULTTDURATION = 10;
+        private const int DEFAULTFAULTDURATION = 10;
         private const int DEFAULTDURATION = 110;
         public List<IDataFieldLiveVM> FieldsList { get; set; } = new();
         public FailureConfirmationViewModel(IRaa2s425xViewModel raa2s425x)
@@ -126,7 +126,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 int faultDuration;
                 // A missing or non-numeric duration falls back to 10 fault samples.
-                faultDuration = int.TryParse(Raa2s425xViewModel.DataFieldMap["failure_confirmation_fault_duration"].ValueAsType?.ToString(), out faultDuration) ? faultDuration : DEFAULFAULTTDURATION;
+                faultDuration = int.TryParse(Raa2s425xViewModel.DataFieldMap["failure_confirmation_fault_duration"].ValueAsType?.ToString(), out faultDuration) ? faultDuration : DEFAULTFAULTDURATION;
 
                 return CalculateGraph(FailureCounterDecrement1, FailureCounterIncrement1, FailureCounterMaximum1, FailureCounterThreshold1, faultDuration);
             }
@@ -196,7 +196,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 int faultDuration;
-                faultDuration = int.TryParse(Raa2s425xViewModel.DataFieldMap["failure_confirmation_fault_duration"].ValueAsType?.ToString(), out faultDuration) ? faultDuration : DEFAULFAULTTDURATION;
+                faultDuration = int.TryParse(Raa2s425xViewModel.DataFieldMap["failure_confirmation_fault_duration"].ValueAsType?.ToString(), out faultDuration) ? faultDuration : DEFAULTFAULTDURATION;
 
                 return CalculateGraph(FailureCounterDecrement2, FailureCounterIncrement2, FailureCounterMaximum2, FailureCounterThreshold2, faultDuration);
             }
@@ -280,31 +280,31 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
             // The threshold is truncated to whole counter units, e.g. 2.5 * 4 gives 10.
             int thrshld = (int)(thld * inc);
-            var _decrement = dec;
+            var decrement = dec;
             // A decrement below 1 is taken as a fraction of the increment, e.g. 0.5 with increment
             // 4 removes 2 per clean sample, and 0.3 with increment 4 truncates to 1.
             if (Math.Round(dec, 2, MidpointRounding.AwayFromZero) < 1)
             {
-                _decrement = (int)(dec * inc);
+                decrement = (int)(dec * inc);
             }
 
             //Executing the algorithm for all the variable data
             List<int> faultData = new();
             List<double> arr_nFailcntCalc = new();
             int fail = 0;
-            double matched = 0;
+            double failureCounter = 0;
             int sFaultFront = 0;
             int cRESFAULT = 0;
             int state = 0;
             int index = 0;
             double val;
             //Calculate the failure calculator necessary to change the status bit.
-            while ((matched != 0) || (index <= 1))
+            while ((failureCounter != 0) || (index <= 1))
             {
 
                 // With a zero decrement, as set or as truncated above, the counter never drains,
                 // so the simulation stops after 110 samples.
-                if ((_decrement == 0) && (index == DEFAULTDURATION)) break;
+                if ((decrement == 0) && (index == DEFAULTDURATION)) break;
 
                 // The last element is 0 after a clean sample and 1 during the fault, so once the
                 // index reaches past those values a clean sample is appended each pass and the
@@ -339,25 +339,25 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
                 if (val == 1)
                 {
-                    matched += inc;
+                    failureCounter += inc;
                     // The counter is clamped between 0 and max; rounding to two places keeps
                     // floating error from tripping these comparisons.
-                    if (Math.Round(matched, 2, MidpointRounding.AwayFromZero) > max) matched = max;
+                    if (Math.Round(failureCounter, 2, MidpointRounding.AwayFromZero) > max) failureCounter = max;
                 }
                 else
                 {
-                    matched -= _decrement;
-                    if (Math.Round(matched, 2, MidpointRounding.AwayFromZero) < 0) matched = 0;
+                    failureCounter -= decrement;
+                    if (Math.Round(failureCounter, 2, MidpointRounding.AwayFromZero) < 0) failureCounter = 0;
                 }
                 // The status bit is set while the counter is at or above the threshold, so it
                 // clears again as the counter drains below it.
-                if (Math.Round(matched, 2, MidpointRounding.AwayFromZero) >= thrshld)
+                if (Math.Round(failureCounter, 2, MidpointRounding.AwayFromZero) >= thrshld)
                     fail = 1;
                 else
                     fail = 0;
 
                 faultData.Add(fail);
-                arr_nFailcntCalc.Add(matched);
+                arr_nFailcntCalc.Add(failureCounter);
             }
 
             for (int i = 0; i < arr_nFailcntCalc.Count; i++)

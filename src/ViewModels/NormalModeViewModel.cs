@@ -238,7 +238,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             Raa2s425xViewModel.DataFieldMap["normal_mode_points"].PropertyChanged += NormalModePoints_PropertyChanged;
             // Event handlers are attached only on the first activation and detached in OnClose, so
             // they are never registered twice.
-            Raa2s425xViewModel.DataFieldMap["normal_mode_delay"].PropertyChanged += NormalModeDelayCustom_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["normal_mode_delay"].PropertyChanged += NormalModeDelay_PropertyChanged;
 
             _eventAggregator.Subscribe(this);
         }
@@ -260,7 +260,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 Raa2s425xViewModel.DataFieldMap["adapter_name"].PropertyChanged -= AdapterName_PropertyChanged;
                 Raa2s425xViewModel.DataFieldMap["normal_mode_points"].PropertyChanged -= NormalModePoints_PropertyChanged;
-                Raa2s425xViewModel.DataFieldMap["normal_mode_delay"].PropertyChanged -= NormalModeDelayCustom_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["normal_mode_delay"].PropertyChanged -= NormalModeDelay_PropertyChanged;
             }
 
             _eventAggregator.Unsubscribe(this);
@@ -285,7 +285,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             NotifyOfPropertyChange(nameof(MinXAxis));
         }
 
-        private void NormalModeDelayCustom_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void NormalModeDelay_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             NotifyOfPropertyChange(nameof(IsCustomDelay));
         }

@@ -57,7 +57,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         /// Construct the ViewModel.
         /// </summary>
         /// <param name="eventAggregator">Event aggregator from ElmerexNET.</param>
-        /// <param name="raa2s425x">Base view model for RA2A2S425x.</param>
+        /// <param name="raa2s425x">Base view model for RAA2S425x.</param>
         /// <param name="windowManager">Window manager.</param>
         public OutputConfigViewModel(IEventAgg eventAggregator, IRaa2s425xViewModel raa2s425x, IWindowManager windowManager)
         {

@@ -10,12 +10,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
     {
         #region Public constructors
         private bool _isRemember;
-        public QuestionViewModel(string message, string caption, string positiveOptions, string negativeOption, string parameterizedMessage)
+        public QuestionViewModel(string message, string caption, string positiveOption, string negativeOption, string parameterizedMessage)
         {
             this.DisplayName = caption;
             Text = message;
             ParameterizedText = parameterizedMessage;
-            PositiveBtnText = positiveOptions;
+            PositiveBtnText = positiveOption;
             NegativeBtnText = negativeOption;
         }
 
@@ -25,14 +25,14 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         /// </summary>
         public static bool IsSave { get; internal set; }
 
-        public void SetResultAndClose(object paramter)
+        public void SetResultAndClose(object parameter)
         {
             // IsSave must be set before RequestClose so the caller sees the choice once the dialog
             // returns.
             IsSave = IsRemember;
             // The command parameter must be a boxed bool; any other type throws
             // InvalidCastException here.
-            RequestClose((bool)paramter);
+            RequestClose((bool)parameter);
         }
 
         #endregion
