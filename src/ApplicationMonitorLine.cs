@@ -45,9 +45,9 @@ namespace RICBox.Product.R_RAA2S425x
             _isThickSeparator = isThickSeparator;
             _customUpperLimitOnDisable = customUpperLimitOnDisable;
 
-            ((INotifyPropertyChanged)OutMemField).PropertyChanged += OutMemField_PropertyChanged;
-            ((INotifyPropertyChanged)UpperLimitField).PropertyChanged += Limit_PropertyChanged;
-            ((INotifyPropertyChanged)LowerLimitField).PropertyChanged += Limit_PropertyChanged;
+            OutMemField.PropertyChanged += OutMemField_PropertyChanged;
+            UpperLimitField.PropertyChanged += Limit_PropertyChanged;
+            LowerLimitField.PropertyChanged += Limit_PropertyChanged;
 
             // Seeds the stored limits from the defaults, so re-enabling before any disable
             // restores the default values.
@@ -71,23 +71,23 @@ namespace RICBox.Product.R_RAA2S425x
             LowerLimit = lowerLimit.ToString(CultureInfo.InvariantCulture);
             _isThickSeparator = isThickSeparator;
 
-            ((INotifyPropertyChanged)OutMemField).PropertyChanged += OutMemField_PropertyChanged;
+            OutMemField.PropertyChanged += OutMemField_PropertyChanged;
         }
 
         protected override void OnClose()
         {
             base.OnClose();
 
-            ((INotifyPropertyChanged)OutMemField).PropertyChanged -= OutMemField_PropertyChanged;
+            OutMemField.PropertyChanged -= OutMemField_PropertyChanged;
             // The limit fields are null for rows built with the fixed-limit constructor.
             if (UpperLimitField is not null)
             {
-                ((INotifyPropertyChanged)UpperLimitField).PropertyChanged -= Limit_PropertyChanged;
+                UpperLimitField.PropertyChanged -= Limit_PropertyChanged;
             }
 
             if (LowerLimitField is not null)
             {
-                ((INotifyPropertyChanged)LowerLimitField).PropertyChanged -= Limit_PropertyChanged;
+                LowerLimitField.PropertyChanged -= Limit_PropertyChanged;
             }
         }
 

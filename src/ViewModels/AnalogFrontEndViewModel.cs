@@ -330,16 +330,16 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         protected override void OnInitialActivate()
         {
             base.OnInitialActivate();
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["runXsocAdjCnt"]).PropertyChanged += RunXsocAdjCnt_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0005.BrsMeasPgaXsocEna"]).PropertyChanged += XsocEna_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results0"]).PropertyChanged += RunXsocAdjResultsN0_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results1"]).PropertyChanged += RunXsocAdjResultsN1_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results2"]).PropertyChanged += RunXsocAdjResultsN2_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results3"]).PropertyChanged += RunXsocAdjResultsN3_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results4"]).PropertyChanged += RunXsocAdjResultsN4_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results5"]).PropertyChanged += RunXsocAdjResultsN5_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results6"]).PropertyChanged += RunXsocAdjResultsN6_PropertyChanged;
-            ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results7"]).PropertyChanged += RunXsocAdjResultsN7_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["runXsocAdjCnt"].PropertyChanged += RunXsocAdjCnt_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0005.BrsMeasPgaXsocEna"].PropertyChanged += XsocEna_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results0"].PropertyChanged += RunXsocAdjResultsN0_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results1"].PropertyChanged += RunXsocAdjResultsN1_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results2"].PropertyChanged += RunXsocAdjResultsN2_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results3"].PropertyChanged += RunXsocAdjResultsN3_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results4"].PropertyChanged += RunXsocAdjResultsN4_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results5"].PropertyChanged += RunXsocAdjResultsN5_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results6"].PropertyChanged += RunXsocAdjResultsN6_PropertyChanged;
+            Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results7"].PropertyChanged += RunXsocAdjResultsN7_PropertyChanged;
 
             // This snapshot is what the "Adjusted" set, and any unknown set name, write back.
             _adjusted = ParametersDictionary();
@@ -371,16 +371,16 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         {
             try
             {
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["runXsocAdjCnt"]).PropertyChanged -= RunXsocAdjCnt_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0005.BrsMeasPgaXsocEna"]).PropertyChanged -= XsocEna_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results0"]).PropertyChanged -= RunXsocAdjResultsN0_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results1"]).PropertyChanged -= RunXsocAdjResultsN1_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results2"]).PropertyChanged -= RunXsocAdjResultsN2_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results3"]).PropertyChanged -= RunXsocAdjResultsN3_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results4"]).PropertyChanged -= RunXsocAdjResultsN4_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results5"]).PropertyChanged -= RunXsocAdjResultsN5_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results6"]).PropertyChanged -= RunXsocAdjResultsN6_PropertyChanged;
-                ((INotifyPropertyChanged)Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results7"]).PropertyChanged -= RunXsocAdjResultsN7_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["runXsocAdjCnt"].PropertyChanged -= RunXsocAdjCnt_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0005.BrsMeasPgaXsocEna"].PropertyChanged -= XsocEna_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results0"].PropertyChanged -= RunXsocAdjResultsN0_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results1"].PropertyChanged -= RunXsocAdjResultsN1_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results2"].PropertyChanged -= RunXsocAdjResultsN2_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results3"].PropertyChanged -= RunXsocAdjResultsN3_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results4"].PropertyChanged -= RunXsocAdjResultsN4_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results5"].PropertyChanged -= RunXsocAdjResultsN5_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results6"].PropertyChanged -= RunXsocAdjResultsN6_PropertyChanged;
+                Raa2s425xViewModel.DataFieldMap["run_xsoc_adj_results7"].PropertyChanged -= RunXsocAdjResultsN7_PropertyChanged;
             }
             catch (KeyNotFoundException)
             {

@@ -48,11 +48,11 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 using (new LoadingViewModel("Reading OutMem...", _windowManager))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memory.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(Memory.OutMem);
                     // Thread.Sleep blocks the calling thread for 80 ms between the read and the
                     // overwrite. It does not yield like an await would.
                     System.Threading.Thread.Sleep(80);
-                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memory.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(Memory.OutMem);
                 }
                 // Failure-status rows read their bits from the refreshed memory, so the list is
                 // re-announced.
@@ -130,12 +130,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         {
             using (new LoadingViewModel("Calculating AFE gain check...", _windowManager))
             {
-                await Raa2s425xViewModel.Raa2s425xProduct.Calibrate(nameof(CalibrationType.AFEGainCheck));
+                await Raa2s425xViewModel.Raa2s425xProduct.Calibrate(CalibrationType.AFEGainCheck);
             }
             Raa2s425xViewModel.SendStatusBarMessage("Calculation successful");
         }
 
-        public bool Is4253 => Raa2s425xViewModel.PartNumber == (int)Part.RAA2S4253;
+        public bool Is4253 => Raa2s425xViewModel.PartNumber == Part.RAA2S4253;
 
         /// <summary>
         /// Parameter 0 disables every check and remembers the current settings; 1 restores them. A
@@ -197,7 +197,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                         // Lines without an enable field save their DisCheck flag in list order.
                         // The restore dequeues in the same order, so FieldsList must not be
                         // reordered or changed between a disable and a restore.
-                        _queueDisCheck.Enqueue((bool?)line.DisCheck);
+                        _queueDisCheck.Enqueue(line.DisCheck);
                         line.DisCheck = true;
                     }
                     else
@@ -242,7 +242,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                     // The format X4 turns 0x1F into "001F", so the prefix is
                     // "OutMem.OutMem.Rx001F.". Only set, active, single-bit fields of that
                     // register count.
-                    if (field.CanonicalName.StartsWith($"{nameof(Memory.OutMem)}.{nameof(Memory.OutMem)}.Rx{OUTMEMFAILURESTATUS:X4}.", StringComparison.InvariantCulture))
+                    if (field.CanonicalName.StartsWith($"{Memory.OutMem}.{Memory.OutMem}.Rx{OUTMEMFAILURESTATUS:X4}.", StringComparison.InvariantCulture))
                     {
                         // Unmapped names get number FAILURESTATUSES (16). That number is outside
                         // 0..15, so the Remove below does nothing and the entry is kept in
@@ -294,7 +294,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx0008.CondRsltBrsc"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.BrscMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0033.BrscLimMin"],false,default),
             };
             // These extra monitors exist only on the RAA2S4253, matching Is4253.
-            if (Raa2s425xViewModel.PartNumber == (int)Part.RAA2S4253)
+            if (Raa2s425xViewModel.PartNumber == Part.RAA2S4253)
             {
                 FieldsList.Add(new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx000A.CondRsltCmv"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.CmvMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0036.CmvLimMin"],false,default));
                 FieldsList.Add(new ApplicationMonitorLine(Raa2s425xViewModel.DataFieldMap["OutMem.OutMem.Rx000B.CondRsltVddaAzc"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0003.VddaMeasEna"], 128, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0037.VddaLimMax"], Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx0037.VddaLimMin"],false,default));

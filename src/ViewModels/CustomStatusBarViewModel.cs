@@ -71,13 +71,13 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 // question dialog below.
                 using (new LoadingViewModel("Reading OutMem...", _windowManager))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memory.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(Memory.OutMem);
                 }
                 // The virtual copy is replaced only when the read left diffs for this memory type;
                 // with no diffs nothing is overwritten and no message is sent.
-                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == nameof(Memory.OutMem)))
+                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == Memory.OutMem))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memory.OutMem));
+                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(Memory.OutMem);
                     Raa2s425xViewModel.SendStatusBarMessage("Virtual OutMem overwritten");
                 }
             }
@@ -98,17 +98,17 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 using (new LoadingViewModel("Reading Shadow...", _windowManager))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memory.Shadow));
+                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(Memory.Shadow);
                 }
 
                 // Unlike OutMem and NVM, Shadow asks before replacing the virtual copy; the &&
                 // means no question appears when there is no diff.
-                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == nameof(Memory.Shadow)) &&
+                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == Memory.Shadow) &&
                     Raa2s425xViewModel.ShowQuestion(
                         "Do you want to overwrite Shadow memory content in RICBox?",
-                        $"{nameof(Memory.Shadow)} memory read"))
+                        $"{Memory.Shadow} memory read"))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memory.Shadow));
+                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(Memory.Shadow);
                     Raa2s425xViewModel.SendStatusBarMessage("Virtual Shadow overwritten");
                 }
             }
@@ -129,12 +129,12 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 using (new LoadingViewModel("Reading Nvm...", _windowManager))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(nameof(Memory.Nvm));
+                    await Raa2s425xViewModel.Raa2s425xProduct.ReadMemory(Memory.Nvm);
                 }
 
-                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == nameof(Memory.Nvm)))
+                if (Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == Memory.Nvm))
                 {
-                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(nameof(Memory.Nvm));
+                    await Raa2s425xViewModel.Raa2s425xProduct.OverwriteVirtualMemory(Memory.Nvm);
                     Raa2s425xViewModel.SendStatusBarMessage("Virtual Nvm overwritten");
                 }
             }
@@ -155,7 +155,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             // lost communication is not handled in this method.
             if (Raa2s425xViewModel.ShowQuestion(
                 "Do you want to overwrite device Shadow memory content?",
-                $"{nameof(Memory.Shadow)} memory write"))
+                $"{Memory.Shadow} memory write"))
             {
                 using (new LoadingViewModel("Writing Shadow...", _windowManager))
                 {
@@ -172,8 +172,8 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             }
 
             if (Raa2s425xViewModel.ShowQuestion(
-                $"{nameof(Memory.Shadow)} memory content will overwrite current NVM content. Do you want to overwrite NVM?",
-                $"Copy {nameof(Memory.Shadow)} to NVM"))
+                $"{Memory.Shadow} memory content will overwrite current NVM content. Do you want to overwrite NVM?",
+                $"Copy {Memory.Shadow} to NVM"))
             {
                 try
                 {
@@ -199,7 +199,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
             if (Raa2s425xViewModel.ShowQuestion(
                 $"NVM content will overwrite current Shadow memory content. Do you want to overwrite Shadow memory ? ",
-                $"Copy NVM to {nameof(Memory.Shadow)}"))
+                $"Copy NVM to {Memory.Shadow}"))
             {
                 try
                 {
@@ -255,7 +255,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         /// Recomputed on every read; it is re-raised from DataField_PropertyChanged because the
         /// diff list raises no change of its own.
         /// </summary>
-        public bool IsShadowDiff => Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == nameof(Memory.Shadow));
+        public bool IsShadowDiff => Raa2s425xViewModel.Diffs.AllDiffs.Any(x => x.MemType == Memory.Shadow);
 
         private bool _isOwi;
         public bool IsOwi
