@@ -49,8 +49,6 @@ namespace RICBox.Product.R_RAA2S425x
                 Thread.Sleep(Random.Shared.Next(2, 20));
                 Monitor.TryEnter(_lock, ref lockTaken);
             }
-
-            return;
         }
 
         private void ReleaseLock()

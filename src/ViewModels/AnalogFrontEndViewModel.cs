@@ -517,12 +517,10 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             // For example, Display values 8, 4 and 2 give 14, which passes the check against 16.
             // This throws if ParametersDictionary returned null or if any Display text is not an
             // integer.
-            var configuredADCResolution =
+            return
                 int.Parse(currentSet!["Shadow.ApplCfg.Rx0004.BrsMeasAdcMsbRsl"], CultureInfo.InvariantCulture)
                 + int.Parse(currentSet!["Shadow.ApplCfg.Rx0004.BrsMeasAdcLsbRsl"], CultureInfo.InvariantCulture)
                 + int.Parse(currentSet!["Shadow.ApplCfg.Rx0004.BrsMeasAdcLsb2Rsl"], CultureInfo.InvariantCulture);
-
-            return configuredADCResolution;
         }
 
         public static IEnumerable<double> XsocAdjPgaGainSel => AnalogFrontEndFields.runXsocAdjPgaGainSel;

@@ -62,7 +62,6 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 Raa2s425xViewModel.HandleLostCommunication(ex);
             }
-            return;
         }
 
         public bool CanStartCycle => Raa2s425xViewModel.IsConnected && Raa2s425xViewModel.IsInCommandMode;
@@ -80,7 +79,6 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 Raa2s425xViewModel.HandleLostCommunication(ex);
             }
-            return;
         }
 
         public bool CanStopCycle => Raa2s425xViewModel.IsConnected && Raa2s425xViewModel.IsInCommandMode;
@@ -96,7 +94,6 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 Raa2s425xViewModel.HandleLostCommunication(ex);
             }
-            return;
         }
 
         public bool CanApplyAfeGainCheckSettings => Raa2s425xViewModel.IsConnected && Raa2s425xViewModel.IsInCommandMode;
@@ -119,7 +116,6 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             {
                 Raa2s425xViewModel.HandleLostCommunication(ex);
             }
-            return;
         }
 
         /// <summary>

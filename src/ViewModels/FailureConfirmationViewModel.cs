@@ -138,8 +138,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt1Thld"];
                 // The field value is an index into Options; the number charted is that option's
                 // display text, not the raw value.
-                double valueFixed = FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
-                return valueFixed;
+                return FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
             }
         }
 
@@ -148,8 +147,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt1Inc"];
-                string valueFixed = option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString();
-                return int.Parse(valueFixed, CultureInfo.InvariantCulture);
+                return int.Parse(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString(), CultureInfo.InvariantCulture);
             }
         }
         public double FailureCounterDecrement1
@@ -157,8 +155,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt1Dec"];
-                double valueFixed = FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
-                return valueFixed;
+                return FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
             }
         }
         public int FailureCounterMaximum1
@@ -166,8 +163,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt1Max"];
-                string valueFixed = option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString();
-                return int.Parse(valueFixed, CultureInfo.InvariantCulture);
+                return int.Parse(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString(), CultureInfo.InvariantCulture);
             }
         }
 
@@ -206,8 +202,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt2Thld"];
-                double valueFixed = FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
-                return valueFixed;
+                return FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
             }
         }
 
@@ -216,8 +211,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt2Inc"];
-                string valueFixed = option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString();
-                return int.Parse(valueFixed, CultureInfo.InvariantCulture);
+                return int.Parse(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString(), CultureInfo.InvariantCulture);
             }
         }
         public double FailureCounterDecrement2
@@ -225,8 +219,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt2Dec"];
-                double valueFixed = FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
-                return valueFixed;
+                return FixDoubleNumberFormat(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString());
             }
         }
         public int FailureCounterMaximum2
@@ -234,8 +227,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             get
             {
                 var option = Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002D.Failcnt2Max"];
-                string valueFixed = option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString();
-                return int.Parse(valueFixed, CultureInfo.InvariantCulture);
+                return int.Parse(option.Options[int.Parse(option.ValueAsType?.ToString(), CultureInfo.InvariantCulture)].Display.ToString(), CultureInfo.InvariantCulture);
             }
         }
         public double FailureCounterThreshold2Show

@@ -783,8 +783,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
         public async Task WriteShadow()
         {
-            var result = Raa2s425xViewModel.ShowQuestion("Do you want to overwrite device Shadow memory content?", "Shadow memory write", QuestionOptions.YesNo, null);
-            if (result)
+            if (Raa2s425xViewModel.ShowQuestion("Do you want to overwrite device Shadow memory content?", "Shadow memory write", QuestionOptions.YesNo, null))
             {
                 using (new LoadingViewModel("Writing Shadow...", _windowManager))
                 {
