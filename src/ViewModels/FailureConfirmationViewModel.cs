@@ -66,9 +66,9 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002E.BrsRawRngFailcntSel"],
 
             };
-            // Part number 3 has five extra fields; each Insert index counts the items already
+            // The RAA2S4253 has five extra fields; each Insert index counts the items already
             // inserted before it, so they must run in ascending order.
-            if (Raa2s425xViewModel.PartNumber == 3)
+            if (Raa2s425xViewModel.PartNumber == Part.RAA2S4253)
             {
                 FieldsList.Insert(1, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002E.VddaRngFailcntSel"]);
                 FieldsList.Insert(10, Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002E.AfeBistFailcntSel"]);

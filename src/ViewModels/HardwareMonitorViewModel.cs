@@ -61,8 +61,8 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002C.CycCrcEna"],
 
             });
-            // Part number 3 has one additional check switch.
-            if (Raa2s425xViewModel.PartNumber == 3)
+            // The RAA2S4253 has one additional check switch.
+            if (Raa2s425xViewModel.PartNumber == Part.RAA2S4253)
             {
                 FieldsList.Add(Raa2s425xViewModel.DataFieldMap["Shadow.ApplCfg.Rx002C.DacdecChkEna"]);
 

@@ -218,7 +218,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
                 // The custom value is given in seconds and only used above 120 ms; for example 0.5
                 // gives 500 ms, while 0.1 falls back to 120 ms.
                 if (!customNormalModeDelay.IsAnyViolationAnError)
-                    if (double.TryParse(customNormalModeDelay.ValueAsType?.ToString(), out double customDelay) && (customDelay * 1000) > 120)
+                    if (double.TryParse(customNormalModeDelay.ValueAsType?.ToString(), out double customDelay) && (customDelay * 1000) > DEFAULTDELAY)
                         result = (int)(customDelay * 1000); // from seconds to milliseconds
             }
             else if (normalModeDelay.ValueAsType?.ToString() != "Minimum")

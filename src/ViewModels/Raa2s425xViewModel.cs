@@ -71,21 +71,21 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             }
         }
         /// <summary>
-        /// Maps the part number to 1, 2 or 3 by substring; anything else gives 0.
-        /// SafetyMonitorsViewModel uses 3 to add the common-mode voltage screen.
+        /// Maps the part number to a Part value by substring; anything else gives Part.Unknown.
+        /// SafetyMonitorsViewModel uses Part.RAA2S4253 to add the common-mode voltage screen.
         /// </summary>
         public int PartNumber
         {
             get
             {
-                var result = 0;
+                var result = Part.Unknown;
 
                 if (Raa2s425xProduct.PartNumber.Contains("4251"))
-                    result = 1;
+                    result = Part.RAA2S4251;
                 else if (Raa2s425xProduct.PartNumber.Contains("4252"))
-                    result = 2;
+                    result = Part.RAA2S4252;
                 else if (Raa2s425xProduct.PartNumber.Contains("4253"))
-                    result = 3;
+                    result = Part.RAA2S4253;
 
                 return result;
             }

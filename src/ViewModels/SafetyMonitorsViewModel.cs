@@ -45,9 +45,9 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
         {
             base.OnInitialActivate();
             Items.Add(_sensorSupervisionFunc.Invoke());
-            // The common-mode voltage tab exists only for part number 3 (a "4253" part); the part
+            // The common-mode voltage tab exists only for the RAA2S4253; the part
             // is read once, so it is not re-evaluated later.
-            if (Raa2s425xViewModel.PartNumber == 3)
+            if (Raa2s425xViewModel.PartNumber == Part.RAA2S4253)
                 Items.Add(_commonModeVoltageFunc.Invoke());
             Items.Add(_applicationMonitorFunc.Invoke());
             Items.Add(_hardwareMonitorFunc.Invoke());
