@@ -269,7 +269,7 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             try
             {
                 // Any unknown set name falls back to the adjusted values.
-                Dictionary<string, string>? dt = memorySet switch
+                Dictionary<string, string>? memorySetValues = memorySet switch
                 {
                     "Adjusted" => _adjusted,
                     "BestFit" => _bestFitCalculated,
@@ -279,24 +279,24 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
                 // A missing set goes through the shared catch, which shows "Shadow write failed"
                 // and returns false.
-                if (dt is null)
+                if (memorySetValues is null)
                 {
                     throw new Exception();
                 }
 
-                foreach (KeyValuePair<string, string> item in dt)
+                foreach (KeyValuePair<string, string> item in memorySetValues)
                 {
-                    IDataFieldLiveVM option = Raa2s425xViewModel.DataFieldMap[item.Key];
+                    IDataFieldLiveVM dataField = Raa2s425xViewModel.DataFieldMap[item.Key];
                     // Option fields are stored by Display text in the sets, so here they are
                     // mapped back to their raw Value before locking.
-                    if (option.HasOptions)
+                    if (dataField.HasOptions)
                     {
-                        option.SetAndLock(
-                            option.Options.FirstOrDefault(e => e.Display == item.Value)!.Value
+                        dataField.SetAndLock(
+                            dataField.Options.FirstOrDefault(e => e.Display == item.Value)!.Value
                         );
                         continue;
                     }
-                    option.SetAndLock(item.Value);
+                    dataField.SetAndLock(item.Value);
                 }
 
                 NotifyOfPropertyChange(nameof(Raa2s425xViewModel));

@@ -285,8 +285,8 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
             List<double> arr_nFailcntCalc = new();
             int fail = 0;
             double failureCounter = 0;
-            int sFaultFront = 0;
-            int cRESFAULT = 0;
+            int faultStreak = 0;
+            int cleanStreak = 0;
             int state = 0;
             int index = 0;
             double val;
@@ -308,24 +308,24 @@ namespace RICBox.Product.R_RAA2S425x.ViewModels
 
                 if (state == 1)
                 {
-                    if ((sFaultFront == 0) && (cRESFAULT == 0))
+                    if ((faultStreak == 0) && (cleanStreak == 0))
                     {
                         if (val == 1)
-                            sFaultFront = 1;
+                            faultStreak = 1;
                         else
-                            cRESFAULT = 1;
+                            cleanStreak = 1;
                     }
                     else
                         if (val == 1)
                     {
-                        sFaultFront++;
-                        cRESFAULT = 0;
+                        faultStreak++;
+                        cleanStreak = 0;
 
                     }
                     else
                     {
-                        cRESFAULT++;
-                        sFaultFront = 0;
+                        cleanStreak++;
+                        faultStreak = 0;
                     }
                 }
 
